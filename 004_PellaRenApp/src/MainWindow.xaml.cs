@@ -583,7 +583,7 @@ public partial class MainWindow : Window
             {
                 // Render the cropped square as a viewable PNG.
                 await Task.Run(() => ImageCropRenderer.RenderSquarePng(src, rect, OutputSize,
-                    dlg.FileName, whiteOutsideMask: true));
+                    dlg.FileName, circleMask: true));
             }
             Progress("Exported: " + dlg.FileName);
             // UseShellExecute opens the exported file in its default viewer.
@@ -612,7 +612,7 @@ public partial class MainWindow : Window
         try
         {
             // Uploads are always encoded with the A11 transcoder, whatever model the fan reports.
-            var transcoder = PovTranscoder.ForA11(PovSampling.Anchored);
+            var transcoder = PovTranscoder.ForA11(PovSampling.Area);
             byte[] bin;
             if (isVideo)
             {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using PellaRen.Media;
 
 namespace PellaRen.App.Services;
 
