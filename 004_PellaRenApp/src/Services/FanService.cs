@@ -69,11 +69,18 @@ public sealed class FanService : IAsyncDisposable
     /// </summary>
     public IPAddress? AdapterAddress => Adapter is { } a ? WlanInterfaces.GetIPv4(a.Id) : null;
 
+    /// <summary>
+    /// The fan's address: <c>PELLAREN_FAN_HOST</c> when set (a stand-in on this machine), else the
+    /// address the fan has on its own hotspot.
+    /// </summary>
+    private static string DeviceHost =>
+        Environment.GetEnvironmentVariable("PELLAREN_FAN_HOST") is { Length: > 0 } host ? host : ProtocolConstants.DeviceIp;
+
     /// <summary>Result of the last scan — drivers that can't be scanned manually say why here.</summary>
     public string? LastScanMessage { get; private set; }
 
     public bool IsConnected => _client.IsConnected;
-    public DeviceInfo? LastInfo => _client.LastInfo;
+    public FileListResponse? LastInfo => _client.LastInfo;
 
     // --- discovery -------------------------------------------------------
 
@@ -142,7 +149,7 @@ public sealed class FanService : IAsyncDisposable
     {
         // Give the pinned adapter a moment to obtain its address first.
         await WaitForAddressAsync(TimeSpan.FromSeconds(4), ct);
-        await _client.ConnectAsync("192.168.4.1", ct);
+        await _client.ConnectAsync(DeviceHost, ct);
     }
 
     /// <summary>
@@ -166,10 +173,10 @@ public sealed class FanService : IAsyncDisposable
         // ConnectAsync is intended as first-connect-only: calling it while still connected
         // would orphan the previous socket. DisconnectAsync replaces the whole client.
         if (!_client.IsConnected)
-            await _client.ConnectAsync("192.168.4.1");
+            await _client.ConnectAsync(DeviceHost);
     }
 
-    public async Task<DeviceInfo> GetListAsync(CancellationToken ct = default)
+    public async Task<FileListResponse> GetListAsync(CancellationToken ct = default)
     {
         // This reconnects lazily, so a command issued after DisconnectAsync runs on the fresh
         // client.
@@ -186,8 +193,15 @@ public sealed class FanService : IAsyncDisposable
     public async Task PlayAtAsync(int index) { await EnsureAsync(); await _client.PlayAtAsync(index); }
     public async Task DeleteAtAsync(int index) { await EnsureAsync(); await _client.DeleteAtAsync(index); }
 
-    public async Task SingleLoopAsync() { await EnsureAsync(); await _client.SendCommandAsync(ControlCommandCode.SingleFileLoop); }
-    public async Task LoopAllAsync() { await EnsureAsync(); await _client.SendCommandAsync(ControlCommandCode.MultiFileLoop); }
+    /// <summary>Connects first when needed, like the commands; the client retries a failed attempt.</summary>
+    public async Task<UploadResult> UploadAsync(byte[] bin, string name, IProgress<UploadProgress>? progress, Action<string>? log)
+    {
+        await EnsureAsync();
+        return await _client.UploadAsync(bin, name, progress, log);
+    }
+
+    public async Task SingleLoopAsync() { await EnsureAsync(); await _client.SendCommandAsync(ControlCommandCode.RepeatMode); }
+    public async Task LoopAllAsync() { await EnsureAsync(); await _client.SendCommandAsync(ControlCommandCode.LoopMode); }
 
     /// <summary>
     /// Why the PC can't speak to the fan, based on local adapter state — no network probe.
