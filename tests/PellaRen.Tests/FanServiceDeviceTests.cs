@@ -30,8 +30,9 @@ public class FanServiceDeviceTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await _service.DisposeAsync();
-        await _fan.DisposeAsync();
+        // The stand-in always gives its ports back, for the next test's.
+        try { await _service.DisposeAsync(); }
+        finally { await _fan.DisposeAsync(); }
     }
 
     private async Task<FileListResponse> UploadAsync(params string[] names)
