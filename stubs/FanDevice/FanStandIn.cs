@@ -29,6 +29,7 @@ public sealed class FanStandIn : IAsyncDisposable
     private readonly string? _storeDir;
     private readonly TextWriter _log;
     private readonly CancellationTokenSource _stop = new();
+    private Task _accepting = Task.CompletedTask;
 
     public FanStandIn(IPAddress address, string? storeDir = null, TextWriter? log = null)
     {
@@ -50,16 +51,16 @@ public sealed class FanStandIn : IAsyncDisposable
     {
         _control.Start();
         _upload.Start();
-        _ = AcceptAsync(_control, ServeControlAsync);
-        _ = AcceptAsync(_upload, ServeUploadAsync);
+        _accepting = Task.WhenAll(AcceptAsync(_control, ServeControlAsync), AcceptAsync(_upload, ServeUploadAsync));
     }
 
-    public ValueTask DisposeAsync()
+    /// <summary>Returns once both listeners are closed, so the ports can be taken again.</summary>
+    public async ValueTask DisposeAsync()
     {
         _stop.Cancel();
         _control.Stop();
         _upload.Stop();
-        return ValueTask.CompletedTask;
+        await _accepting;
     }
 
     private async Task AcceptAsync(TcpListener listener, Func<NetworkStream, CancellationToken, Task> serve)
