@@ -19,12 +19,8 @@ public sealed class DeviceClient : IAsyncDisposable
     private readonly DeviceClientOptions _options;
     private ITransport? _control;
     private ITransport? _upload;
+    private FrameReader? _controlReader;
     private string? _host;
-
-    // Replies can arrive split or several to a chunk; frames completed beyond the one asked for
-    // wait here for the next read.
-    private readonly FrameReassembler _controlReassembler = new();
-    private readonly Queue<byte[]> _controlFrames = new();
 
     public DeviceClient(ITransportFactory transportFactory, DeviceClientOptions? options = null)
     {
@@ -46,9 +42,8 @@ public sealed class DeviceClient : IAsyncDisposable
         _host = host;
         // A control channel left over from a failed connect is closed, not orphaned.
         if (_control is not null) await _control.DisposeAsync().ConfigureAwait(false);
-        _controlReassembler.Reset();
-        _controlFrames.Clear();
         _control = _transportFactory.Create(host, ProtocolConstants.ControlPort);
+        _controlReader = new FrameReader(_control);
         await _control.ConnectAsync(cancellationToken).ConfigureAwait(false);
         if (_options.OpenUploadChannelOnConnect)
             await OpenUploadChannelAsync(cancellationToken).ConfigureAwait(false);
@@ -63,7 +58,8 @@ public sealed class DeviceClient : IAsyncDisposable
         var info = await RetryPolicy.FileListDefault.ExecuteAsync(async (_, ct) =>
         {
             await SendCommandAsync(ControlCommandCode.GetFileList, ct).ConfigureAwait(false);
-            return FileListParser.Parse(await ReceiveControlFrameAsync(ct).ConfigureAwait(false));
+            var reader = _controlReader ?? throw new InvalidOperationException("Not connected to the fan.");
+            return FileListParser.Parse(await reader.ReadAsync(ct).ConfigureAwait(false));
         }, cancellationToken: cancellationToken).ConfigureAwait(false);
         LastInfo = info;
         return info;
@@ -143,9 +139,9 @@ public sealed class DeviceClient : IAsyncDisposable
         ITransport upload, byte[] data, string fileName, string tag, int packets,
         IProgress<UploadProgress>? progress, CancellationToken ct)
     {
-        var reassembler = new FrameReassembler();
+        var reader = new FrameReader(upload);
         await upload.SendAsync(UploadFrame.BuildFileInfo(fileName, data.Length, tag), ct).ConfigureAwait(false);
-        await ExpectAckAsync(upload, reassembler, ProtocolConstants.UploadFileInfoAck, ct).ConfigureAwait(false);
+        await ExpectAckAsync(reader, UploadFrame.IsFileInfoAck, ct).ConfigureAwait(false);
 
         var acked = 0;
         for (var packet = 1; packet <= packets; packet++)
@@ -159,7 +155,7 @@ public sealed class DeviceClient : IAsyncDisposable
             if (packet < packets)
             {
                 // More frames follow only once the fan has taken these.
-                await ExpectAckAsync(upload, reassembler, ProtocolConstants.UploadDataAck, ct).ConfigureAwait(false);
+                await ExpectAckAsync(reader, UploadFrame.IsDataAck, ct).ConfigureAwait(false);
                 acked++;
             }
             else
@@ -168,7 +164,7 @@ public sealed class DeviceClient : IAsyncDisposable
                 // FullyAcked tells whether it came.
                 try
                 {
-                    await ExpectAckAsync(upload, reassembler, ProtocolConstants.UploadDataAck, ct).ConfigureAwait(false);
+                    await ExpectAckAsync(reader, UploadFrame.IsDataAck, ct).ConfigureAwait(false);
                     acked++;
                 }
                 catch (TimeoutException)
@@ -181,19 +177,14 @@ public sealed class DeviceClient : IAsyncDisposable
         return acked;
     }
 
-    private static async Task ExpectAckAsync(ITransport transport, FrameReassembler reassembler, string ack, CancellationToken ct)
+    private delegate bool AckMatch(ReadOnlySpan<byte> frame);
+
+    /// <summary>Reads the next frame, which must be the ACK <paramref name="isAck"/> recognises.</summary>
+    private static async Task ExpectAckAsync(FrameReader reader, AckMatch isAck, CancellationToken ct)
     {
-        var buffer = new byte[256];
-        while (true)
-        {
-            var received = await transport.ReceiveAsync(buffer, ct).ConfigureAwait(false);
-            if (received == 0) throw new IOException($"{transport.Endpoint} closed the connection.");
-            var frames = reassembler.Push(buffer.AsSpan(0, received));
-            if (frames.Count == 0) continue;
-            var got = Encoding.ASCII.GetString(frames[0]);
-            if (got != ack) throw new ProtocolFormatException($"Expected ACK '{ack}', got '{got}'.");
-            return;
-        }
+        var frame = await reader.ReadAsync(ct).ConfigureAwait(false);
+        if (!isAck(frame))
+            throw new ProtocolFormatException($"Expected the fan's ACK, got '{Encoding.ASCII.GetString(frame)}'.");
     }
 
     private async Task OpenUploadChannelAsync(CancellationToken ct)
@@ -209,17 +200,26 @@ public sealed class DeviceClient : IAsyncDisposable
         await control.SendAsync(frame, ct).ConfigureAwait(false);
     }
 
-    private async Task<byte[]> ReceiveControlFrameAsync(CancellationToken ct)
+    /// <summary>
+    /// Reads whole frames off one channel. Replies can arrive split or several to a chunk; frames
+    /// completed beyond the one asked for wait here for the next read.
+    /// </summary>
+    private sealed class FrameReader(ITransport transport)
     {
-        var control = _control ?? throw new InvalidOperationException("Not connected to the fan.");
-        var buffer = new byte[4096];
-        while (_controlFrames.Count == 0)
+        private readonly FrameReassembler _reassembler = new();
+        private readonly Queue<byte[]> _frames = new();
+        private readonly byte[] _buffer = new byte[4096];
+
+        public async Task<byte[]> ReadAsync(CancellationToken ct)
         {
-            var received = await control.ReceiveAsync(buffer, ct).ConfigureAwait(false);
-            if (received == 0) throw new IOException($"{control.Endpoint} closed the connection.");
-            foreach (var frame in _controlReassembler.Push(buffer.AsSpan(0, received)))
-                _controlFrames.Enqueue(frame);
+            while (_frames.Count == 0)
+            {
+                var received = await transport.ReceiveAsync(_buffer, ct).ConfigureAwait(false);
+                if (received == 0) throw new IOException($"{transport.Endpoint} closed the connection.");
+                foreach (var frame in _reassembler.Push(_buffer.AsSpan(0, received)))
+                    _frames.Enqueue(frame);
+            }
+            return _frames.Dequeue();
         }
-        return _controlFrames.Dequeue();
     }
 }
