@@ -152,24 +152,15 @@ public sealed class DeviceClient : IAsyncDisposable
             progress?.Report(new UploadProgress(packet, offset + length, data.Length));
 
             if (packet % ProtocolConstants.UploadPacketsPerAck != 0) continue;
-            if (packet < packets)
+            // More frames follow only once the fan has taken these. The ACK after the final
+            // frames is awaited but not required; the result's FullyAcked tells whether it came.
+            try
             {
-                // More frames follow only once the fan has taken these.
                 await ExpectAckAsync(reader, UploadFrame.IsDataAck, ct).ConfigureAwait(false);
                 acked++;
             }
-            else
+            catch (TimeoutException) when (packet == packets)
             {
-                // The ACK after the final frames is awaited but not required; the result's
-                // FullyAcked tells whether it came.
-                try
-                {
-                    await ExpectAckAsync(reader, UploadFrame.IsDataAck, ct).ConfigureAwait(false);
-                    acked++;
-                }
-                catch (TimeoutException)
-                {
-                }
             }
         }
 
