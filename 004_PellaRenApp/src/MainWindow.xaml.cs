@@ -932,9 +932,12 @@ public partial class MainWindow : Window
     {
         // The toggle follows local state only. The fan is not asked whether it is playing.
         bool play = !_playing;
-        await RunControl(() => play ? _fan.PlayAsync() : _fan.PauseAsync(), play ? "Play" : "Pause");
-        _playing = play;
-        PlayPauseBtn.Content = play ? PauseGlyph : PlayGlyph;
+        await RunControl(async () =>
+        {
+            await (play ? _fan.PlayAsync() : _fan.PauseAsync());
+            _playing = play;
+            PlayPauseBtn.Content = play ? PauseGlyph : PlayGlyph;
+        }, play ? "Play" : "Pause");
     }
 
     private async void Delete_Click(object sender, RoutedEventArgs e)
