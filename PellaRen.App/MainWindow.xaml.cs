@@ -436,9 +436,9 @@ public partial class MainWindow : Window
                 var preview = path;
                 if (!VideoCropper.IsPreviewPlayable(path, info))
                 {
-                    var converted1 = await ConvertForPreviewAsync(path, info);
-                    if (converted1 is null) return;
-                    preview = converted1;
+                    var playable = await ConvertForPreviewAsync(path, info);
+                    if (playable is null) return;
+                    preview = playable;
                     converted = true;
                 }
                 _previewOriginal = path;

@@ -46,7 +46,7 @@ public static class CropGeometry
     /// <paramref name="outputSize"/> pixels, in output pixels (all three are
     /// <c>outputSize / 2</c>).
     /// </summary>
-    public static (int CenterX, int CenterY, int Radius) DllCircle(int outputSize)
+    public static (int CenterX, int CenterY, int Radius) InscribedCircle(int outputSize)
     {
         if (outputSize <= 0)
             throw new ArgumentOutOfRangeException(nameof(outputSize));

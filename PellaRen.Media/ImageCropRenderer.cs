@@ -126,7 +126,7 @@ public static class ImageCropRenderer
             {
                 using GraphicsPath path = new();
                 // The ellipse is bounded by the output square, so it is the inscribed circle that
-                // DllCircle describes.
+                // InscribedCircle describes.
                 path.AddEllipse(0, 0, outputSize, outputSize);
                 graphics.SetClip(path);
             }

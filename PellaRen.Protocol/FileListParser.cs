@@ -63,8 +63,8 @@ public static class FileListParser
         }
 
         // Strip header and footer.
-        var trailer = text[ProtocolConstants.ListResponseHeader.Length..^ProtocolConstants.Footer.Length];
-        var tail = trailer[^TailLength..];
+        var body = text[ProtocolConstants.ListResponseHeader.Length..^ProtocolConstants.Footer.Length];
+        var tail = body[^TailLength..];
 
         var current = Parse2Digit(tail.AsSpan(0, TokenLength), "current-index");
         var modelMarker = tail[TokenLength..];
@@ -74,7 +74,7 @@ public static class FileListParser
         var modelOffset = ProtocolConstants.Footer.Length + ModelLength;
         var model = text[^modelOffset..^ProtocolConstants.Footer.Length];
         // Drops the 2 skipped characters after the header and stops before the 6-character tail.
-        var middle = trailer[TokenLength..^TailLength];
+        var middle = body[TokenLength..^TailLength];
 
         var files = new List<HoloFile>();
         var offset = 0;

@@ -171,14 +171,14 @@ public sealed class AreaEncoder : IFrameEncoder
             int leds = m.Leds;
             int lines = m.Lines;
             int sub = SubSamples;
-            // The rotation centre sits at model coordinate leds on both axes. Corpus scales model
-            // units to canvas pixels, so a 768 canvas over a 384 model canvas gives 2.0.
+            // The rotation centre sits at model coordinate leds on both axes. Scale turns model
+            // units to canvas pixels, so a 768 canvas over the A11's 96 model canvas gives 8.0.
             double center = leds;
-            double corpus = canvasSize / (double)m.CanvasSize;
+            double scale = canvasSize / (double)m.CanvasSize;
             // Sub-sample offsets from the cell centre, in cell units.
-            double[] center_offset = new double[sub];
+            double[] centerOffset = new double[sub];
             for (int i = 0; i < sub; i++)
-                center_offset[i] = (i + 0.5) / sub - 0.5;
+                centerOffset[i] = (i + 0.5) / sub - 0.5;
 
             // Per cell, the canvas pixels it lands on and what fraction of its
             // footprint lands there, in first-touched order.
@@ -202,23 +202,23 @@ public sealed class AreaEncoder : IFrameEncoder
                     for (int r = 0; r < sub; r++)
                     {
                         // Sub-samples that would cross the centre are clamped to radius 0.
-                        double rri = Math.Max(ledRadius + center_offset[r], 0);
+                        double radius = Math.Max(ledRadius + centerOffset[r], 0);
                         // Weighting by radius approximates each polar sub-cell's area. The tiny
                         // bias keeps the total weight above zero, which the division below relies
                         // on.
-                        double radial = rri + 1e-9;
+                        double radial = radius + 1e-9;
                         for (int a = 0; a < sub; a++)
                         {
-                            double angular = angle + center_offset[a] * (2d * Math.PI / lines);
-                            double u = (center + rri * Math.Cos(angular)) * corpus;
+                            double angular = angle + centerOffset[a] * (2d * Math.PI / lines);
+                            double u = (center + radius * Math.Cos(angular)) * scale;
                             // Canvas y grows downward, hence the minus: angle 0 points right and
                             // angles increase counter-clockwise on screen.
-                            double tv = (center - rri * Math.Sin(angular)) * corpus;
+                            double v = (center - radius * Math.Sin(angular)) * scale;
                             weight += radial;
                             // The -0.5 moves to pixel-centre coordinates for bilinear sampling.
                             // The clamp keeps samples past the edge on the edge pixel.
                             double x = Math.Clamp(u - 0.5, 0, canvasSize - 1);
-                            double y = Math.Clamp(tv - 0.5, 0, canvasSize - 1);
+                            double y = Math.Clamp(v - 0.5, 0, canvasSize - 1);
                             int x0 = (int)Math.Floor(x);
                             int y0 = (int)Math.Floor(y);
                             // At the right or bottom edge x1 equals x0, and Add folds both weights

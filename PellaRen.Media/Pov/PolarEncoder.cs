@@ -48,7 +48,7 @@ public sealed class PolarEncoder : IFrameEncoder
 
         // LED r sits (Leds - 1 - r) LED spacings from the centre, spacing chosen so the innermost
         // LED reaches radius Leds on the 2 * Leds canvas.
-        double ledsPerPixel = (double)m.Leds / (m.Leds - 1);
+        double pixelsPerLed = (double)m.Leds / (m.Leds - 1);
         double radiusLimitSquared = (double)m.Leds * m.Leds;  // dx*dx + dy*dy <= Leds*Leds
 
         for (int j = 0; j < m.Lines; j++)
@@ -61,7 +61,7 @@ public sealed class PolarEncoder : IFrameEncoder
             {
                 // r = 0 gives mapped = Leds (outermost) and r = Leds - 1 gives 0 (the centre). On
                 // A11 the step is 48 / 47, about 1.02 px.
-                double mapped = (m.Leds - 1 - r) * ledsPerPixel;
+                double mapped = (m.Leds - 1 - r) * pixelsPerLed;
 
                 // Clamp into the canvas.
                 int x = (int)Math.Floor(centre + mapped * cos + 0.5);

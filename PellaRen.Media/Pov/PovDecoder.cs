@@ -118,12 +118,12 @@ public sealed class PovDecoder
                     double angle = Math.Atan2(-ey, ex);  // y flips so angles run counter-clockwise, like the encoder
                     if (angle < 0) angle += 2 * Math.PI;
                     // An angle just under 2π rounds to lines and wraps back to spoke 0.
-                    int u = (int)Math.Round(angle / (2 * Math.PI) * lines) % lines;
+                    int spoke = (int)Math.Round(angle / (2 * Math.PI) * lines) % lines;
                     // Format24bppRgb stores each pixel as B, G, R in memory, the same order as the
                     // encoded channels.
-                    row[x * 3] = pixels[u, p, 0];  // B
-                    row[x * 3 + 1] = pixels[u, p, 1];  // G
-                    row[x * 3 + 2] = pixels[u, p, 2];  // R
+                    row[x * 3] = pixels[spoke, p, 0];  // B
+                    row[x * 3 + 1] = pixels[spoke, p, 1];  // G
+                    row[x * 3 + 2] = pixels[spoke, p, 2];  // R
                 }
                 Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
             }
