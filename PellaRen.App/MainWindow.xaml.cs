@@ -682,12 +682,12 @@ public partial class MainWindow : Window
             var existingCount = existing?.Count() ?? 0;
             // 67 is the fan's file capacity. The count comes from the last fetched list, so it is
             // checked before any transcoding starts.
-            if (existingCount >= 67)
+            if (existingCount >= ProtocolConstants.MaxFilesOnDevice)
             {
                 // The fan holds at most 67 files; refuse here instead of starting a transcode
                 // the fan can't take.
                 AppLog($"upload refused: fan already holds {existingCount} files (max " +
-                       $"{67})");
+                       $"{ProtocolConstants.MaxFilesOnDevice})");
                 Progress("");
                 MessageBox.Show(this,
                     $"The fan is full: it already holds {existingCount} files, the most it can take.\n\n" +

@@ -1,3 +1,5 @@
+using PellaRen.Protocol;
+
 namespace PellaRen.Device;
 
 /// <summary>
@@ -7,7 +9,7 @@ namespace PellaRen.Device;
 public readonly record struct UploadResult(int Packets, int Acked, int Attempts)
 {
     /// <summary>One acknowledgement is expected for every 20 packets sent.</summary>
-    public int ExpectedAcks => Packets / 20;
+    public int ExpectedAcks => Packets / ProtocolConstants.UploadPacketsPerAck;
 
     /// <summary>True when every expected acknowledgement came back.</summary>
     public bool FullyAcked => Acked >= ExpectedAcks;

@@ -34,7 +34,7 @@ public sealed class PovTranscoder
     public static PovTranscoder ForA11(PovSampling sampling = PovSampling.Area)
         => new(sampling == PovSampling.Vendor
             ? PolarEncoder.ForA11()
-            : AreaEncoder.ForA11(768));
+            : AreaEncoder.ForA11(AreaEncoder.DefaultCanvasSize));
 
     /// The model the output file is written for.
     public PovModel Model => _encoder.Model;
