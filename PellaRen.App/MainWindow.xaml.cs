@@ -295,10 +295,9 @@ public partial class MainWindow : Window
             // The list is fetched before _connected turns true. If the first list request throws,
             // the outer catch leaves the UI disconnected, not half-connected.
             await RefreshListAsync();
-            var nowSsid = await _fan.CurrentSsidAsync();
             // _ssid is taken from the network the PC is actually on after joining. The Wi-Fi watch
             // compares against it, and Reconnect reuses it.
-            _ssid = nowSsid;
+            _ssid = await _fan.CurrentSsidAsync();
             _connected = true;
             SetConnectedUi(true);
             Progress($"{verb}ed.");
@@ -790,8 +789,8 @@ public partial class MainWindow : Window
             var result = await _fan.UploadAsync(bin, name, progress, AppLog);
             // The 0.1 s floor keeps the rate finite for a very small upload that finishes almost
             // at once.
-            AppLog($"upload: sent {name} in {System.Math.Max(0.1, sw.Elapsed.TotalSeconds):0.0}s " +
-                   $"({bin.Length / 1024.0 / System.Math.Max(0.1, sw.Elapsed.TotalSeconds):0} KB/s), " +
+            AppLog($"upload: sent {name} in {Math.Max(0.1, sw.Elapsed.TotalSeconds):0.0}s " +
+                   $"({bin.Length / 1024.0 / Math.Max(0.1, sw.Elapsed.TotalSeconds):0} KB/s), " +
                    $"ACK {result.Acked}/{result.Packets}, attempt {result.Attempts}");
             return result;
         }
@@ -843,7 +842,7 @@ public partial class MainWindow : Window
             : $"NOT confirmed: no list answer for {name}");
         // False needs at least one list answer. Otherwise the result is unknown (null), which the
         // caller words differently.
-        return sawList ? false : (bool?)null;
+        return sawList ? false : null;
     }
 
     private void ResetUploadStudio()
