@@ -23,7 +23,7 @@ public static class FileListParser
     /// <summary>
     /// Per-entry header: 2-digit length plus 2-digit index, before the name.
     /// </summary>
-    private const int MarkerLength = 4;
+    private const int EntryHeaderLength = 4;
     /// <summary>
     /// The model is the last 3 characters of the 4-character marker.
     /// </summary>
@@ -82,10 +82,10 @@ public static class FileListParser
         // entry header throw instead of being ignored.
         while (offset < middle.Length)
         {
-            if (offset + MarkerLength > middle.Length)
+            if (offset + EntryHeaderLength > middle.Length)
             {
                 throw new ProtocolFormatException(
-                    $"Truncated file entry at offset {offset}: need {MarkerLength} header chars, have {middle.Length - offset}.");
+                    $"Truncated file entry at offset {offset}: need {EntryHeaderLength} header chars, have {middle.Length - offset}.");
             }
 
             var entryLength = Parse2Digit(middle.AsSpan(offset, TokenLength), "entry length");
@@ -99,16 +99,16 @@ public static class FileListParser
             {
                 throw new ProtocolFormatException($"Invalid entry length {entryLength} at offset {offset} (must be >= 2).");
             }
-            if (offset + MarkerLength + nameLength > middle.Length)
+            if (offset + EntryHeaderLength + nameLength > middle.Length)
             {
-                throw new ProtocolFormatException($"File entry at offset {offset} overruns: name needs {nameLength} chars, have {middle.Length - offset - MarkerLength}.");
+                throw new ProtocolFormatException($"File entry at offset {offset} overruns: name needs {nameLength} chars, have {middle.Length - offset - EntryHeaderLength}.");
             }
 
             // The name stays URL-encoded; HoloFile.DecodedName decodes it for display.
-            var name = middle.Substring(offset + MarkerLength, nameLength);
+            var name = middle.Substring(offset + EntryHeaderLength, nameLength);
 
             files.Add(new HoloFile(fileIndex, name));
-            offset += MarkerLength + nameLength;
+            offset += EntryHeaderLength + nameLength;
         }
 
         // Files keep wire order; duplicate indices are neither detected nor merged.
